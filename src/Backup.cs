@@ -42,7 +42,7 @@ internal static class Backup
             string csv = Path.Combine(folder, "Bridge-Money-transactions-" + stamp + ".csv");
 
             // The JSON is written without a byte order mark.
-            File.WriteAllText(backup, JsonSerializer.Serialize(new File_
+            File.WriteAllText(backup, JsonSerializer.Serialize(new LedgerFile
             {
                 App = "bridge-money",
                 Version = 1,
@@ -82,12 +82,12 @@ internal static class Backup
             if (new FileInfo(path).Length > MaxFile)
                 return new MoneyImported { Error = "That file is too big to be a Bridge Money backup." };
 
-            File_? file;
+            LedgerFile? file;
             try
             {
                 // Only JSON errors become a refusal here; read errors reach the outer handler
                 // instead.
-                file = JsonSerializer.Deserialize<File_>(File.ReadAllText(path), Rpc.Json);
+                file = JsonSerializer.Deserialize<LedgerFile>(File.ReadAllText(path), Rpc.Json);
             }
             catch (JsonException)
             {
@@ -194,7 +194,7 @@ internal static class Backup
     }
 
     /// <summary>One ledger file: the app's own name and its document list.</summary>
-    private sealed class File_
+    private sealed class LedgerFile
     {
         public string App { get; set; } = "";
         /// <summary>
