@@ -149,8 +149,8 @@ internal static class Backup
                 // Amounts are whole cents: 12345 becomes "123.45" and -500 becomes "-5.00"; a
                 // fractional or text amount leaves the cell empty.
                 string amount = root.TryGetProperty("amount", out JsonElement a)
-                    && a.ValueKind == JsonValueKind.Number && a.TryGetInt64(out long a2)
-                    ? ((decimal)a2 / 100M).ToString("0.00", CultureInfo.InvariantCulture)
+                    && a.ValueKind == JsonValueKind.Number && a.TryGetInt64(out long cents)
+                    ? (cents / 100M).ToString("0.00", CultureInfo.InvariantCulture)
                     : "";
 
                 // The raw date is kept apart from the line so rows sort on it, not on a quoted or
