@@ -36,8 +36,7 @@ internal static class Backup
             List<MoneyDoc> docs = ledger.All();
             // The file names use the local date while Exported is UTC; a second backup on the same
             // day writes over the first pair of files.
-            DateTime now = DateTime.Now;
-            string stamp = now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            string stamp = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             string backup = Path.Combine(folder, "Bridge-Money-backup-" + stamp + ".json");
             string csv = Path.Combine(folder, "Bridge-Money-transactions-" + stamp + ".csv");
 
