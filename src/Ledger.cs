@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Bridge.Kit.Ipc;
 using Bridge.Kit.Packages;
 using Bridge.Kit.Storage;
@@ -24,8 +25,7 @@ internal sealed class Ledger
     /// \z rather than $ so a trailing newline is not accepted; ids hold no hyphen, which keeps the
     /// row name split unambiguous.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex IdForm = new(
-        "^[a-z0-9]{4,32}\\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+    private static readonly Regex IdForm = new("^[a-z0-9]{4,32}\\z", RegexOptions.CultureInvariant);
 
     private readonly PackageStore _store;
     private readonly object _lock = new();
