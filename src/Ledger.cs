@@ -200,16 +200,16 @@ internal sealed class Ledger
 
             // Only document rows whose names read as records are answered
             // with; the settings record answers like any other.
-            var rows = changes.Where(c => c.Kind == "doc").Select(c => (c, name: Split(c.Name)))
+            var rows = changes.Where(c => c.Kind == "doc").Select(c => (change: c, name: Split(c.Name)))
                 .Where(c => c.name.HasValue).ToList();
 
             return new MoneyChanges
             {
                 Version = version,
                 Full = false,
-                Docs = rows.Where(c => !c.c.Deleted).Select(c => Read(c.name!.Value.Kind,
+                Docs = rows.Where(c => !c.change.Deleted).Select(c => Read(c.name!.Value.Kind,
                     c.name.Value.Id)).OfType<MoneyDoc>().ToList(),
-                Gone = rows.Where(c => c.c.Deleted).Select(c => new MoneyRef
+                Gone = rows.Where(c => c.change.Deleted).Select(c => new MoneyRef
                 {
                     Kind = c.name!.Value.Kind,
                     Id = c.name.Value.Id
