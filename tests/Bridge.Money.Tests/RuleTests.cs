@@ -25,7 +25,7 @@ public class RuleTests
             new MoneyDoc { Kind = "cash", Id = "coffee01", Data = "{}" },
             Money.Tx("cof-fee01", "{}"),
             Money.Tx("coffee01", "[1]"), Money.Tx("coffee01", "not json"),
-            Money.Tx("coffee01", "{\"a\":\"" + new string('x', 65_536) + "\"}")
+            Money.Tx("coffee01", "{\"a\":\"" + new string('x', Ledger.MaxData) + "\"}")
         })
             Assert.Equal("That couldn't be kept. Try again.",
                 Assert.Throws<Plain>(() => app.Page(Methods.MoneyPut, bad)).Message);
